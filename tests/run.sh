@@ -50,14 +50,20 @@ install_copy() {
 }
 
 # Starts the exe of folder $1 under mono with the arguments in the rest, as the user that the
-# command prefix $run_as gives (root when empty); sets $app.
+# command prefix $run_as gives (root when empty), under timeout so a box left open cannot hang
+# the run; sets $app, the timeout whose exit code is the exe's, and $mono, the exe's own process.
 run_as=()
 start_app() {
     local dir=$1
     shift
-    "${run_as[@]}" mono "$dir/RedControl-Desinstalar.exe" "$@" &
+    "${run_as[@]}" timeout 120 mono "$dir/RedControl-Desinstalar.exe" "$@" &
     app=$!
     started+=($app)
+    for _ in $(seq 50); do
+        mono=$(pgrep -P "$app") && break
+        sleep 0.1
+    done
+    started+=($mono)
 }
 
 # Prints the id of the first visible window whose title matches $1, waiting up to 30 s.
@@ -81,11 +87,11 @@ wait_exit() {
     code=vivo
 }
 
-# Waits until $app has started a child and that child is gone, then a moment for the 150 ms timer.
+# Waits until $mono has started a child and that child is gone, then a moment for the 150 ms timer.
 wait_script_done() {
     local seen=0
     for _ in $(seq 600); do
-        if pgrep -P "$app" >/dev/null; then
+        if pgrep -P "$mono" >/dev/null; then
             seen=1
         elif [ $seen = 1 ]; then
             sleep 0.5
@@ -177,7 +183,7 @@ check "desinstalar sin carpeta: código 1 del script" "$code" 1
 PATH="${PATH#"$root/stubs:"}" start_app "$work/con espacio"
 window=$(find_window "^Desinstalar RedControl - RedControl$")
 sleep 1
-check "sin PowerShell: sin proceso hijo" "$(pgrep -P "$app")" ""
+check "sin PowerShell: sin proceso hijo" "$(pgrep -P "$mono")" ""
 [ -n "$window" ] && click_button "$window"
 wait_exit
 check "sin PowerShell: código 3" "$code" 3
