@@ -158,25 +158,26 @@ run_as=()
 
 # --- Job "uninstall": the stand-in script removes the client folder; the build lies in a path
 # with a space, which checks the quoting of the script path.
+# Runs the copy in "con espacio" until the script ends, then closes the window; sets $code.
+run_to_end() {
+    start_app "$work/con espacio"
+    window=$(find_window "^Desinstalar RedControl - RedControl$")
+    wait_script_done
+    [ -n "$window" ] && click_button "$window"
+    wait_exit
+}
+
 mkdir -p "$work/cliente"
 touch "$work/cliente/uno.txt" "$work/cliente/dos.txt"
 install_copy "$work/con espacio" "$root/stubs/Uninstall-Client.ps1"
 export REDCONTROL_CLIENT_DIR="$work/cliente"
-start_app "$work/con espacio"
-window=$(find_window "^Desinstalar RedControl - RedControl$")
-wait_script_done
-[ -n "$window" ] && click_button "$window"
-wait_exit
+run_to_end
 check "desinstalar: código 0" "$code" 0
 check "desinstalar: carpeta eliminada" "$([ -e "$work/cliente" ] && echo sigue || echo eliminada)" eliminada
 
 # The script's own failure code passes through.
 export REDCONTROL_CLIENT_DIR="$work/no-existe"
-start_app "$work/con espacio"
-window=$(find_window "^Desinstalar RedControl - RedControl$")
-wait_script_done
-[ -n "$window" ] && click_button "$window"
-wait_exit
+run_to_end
 check "desinstalar sin carpeta: código 1 del script" "$code" 1
 
 # Without powershell.exe on PATH the window reports it and closing gives code 3.
