@@ -156,8 +156,6 @@ wait_exit
 check "sin permisos con --elevated-retry: código 4" "$code" 4
 run_as=()
 
-# --- Job "uninstall": the stand-in script removes the client folder; the build lies in a path
-# with a space, which checks the quoting of the script path.
 # Runs the copy in "con espacio" until the script ends, then closes the window; sets $code.
 run_to_end() {
     start_app "$work/con espacio"
@@ -167,6 +165,8 @@ run_to_end() {
     wait_exit
 }
 
+# --- Job "uninstall": the stand-in script removes the client folder; the build lies in a path
+# with a space, which checks the quoting of the script path.
 mkdir -p "$work/cliente"
 touch "$work/cliente/uno.txt" "$work/cliente/dos.txt"
 install_copy "$work/con espacio" "$root/stubs/Uninstall-Client.ps1"
