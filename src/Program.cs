@@ -29,10 +29,9 @@ static class RedControlLauncher
     [STAThread]
     static int Main() {
         if (!IsAdministrator()) {
-            string[] commandLineArgs = Environment.GetCommandLineArgs();
             // The marker means this instance is already the elevated relaunch. If it still lacks
             // the role, relaunching again would loop, so it stops with code 4 instead.
-            if (Array.Exists(commandLineArgs, delegate(string item) { return item == "--elevated-retry"; })) {
+            if (Array.Exists(Environment.GetCommandLineArgs(), delegate(string item) { return item == "--elevated-retry"; })) {
                 MessageBox.Show(
                     "RedControl no tiene permisos de administrador. Vuelve a iniciar sesión con una cuenta administradora y abre RedControl-Instalar.exe.",
                     "Desinstalar RedControl",
