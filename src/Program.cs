@@ -300,8 +300,7 @@ static class RedControlLauncher
                     }
                     progress.Style = ProgressBarStyle.Blocks;
                     progress.MarqueeAnimationSpeed = 0;
-                    // With the default Maximum of 100, this fills the bar.
-                    progress.Value = 100;
+                    progress.Value = progress.Maximum;
                     if (exitCode == 0) {
                         status.Text = verb + " completada correctamente.";
                         append(verb + " verificada. Ya puedes cerrar esta ventana.");
